@@ -6,6 +6,7 @@ using DotNetCore.CAP.Serialization;
 using Microsoft.Extensions.DependencyInjection;
 using SqlSugar;
 using RenneVik.DataAccess.SqlSugar;
+using MessageStatus = DotNetCore.CAP.Internal.StatusName;
 
 namespace RenneVik.CAP.SqlSugar;
 

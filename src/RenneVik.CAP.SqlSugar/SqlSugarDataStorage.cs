@@ -368,6 +368,24 @@ public class SqlSugarDataStorage : IDataStorage
         return ret ? 1 : 0;
     }
 
+    public async Task<int> DeletePublishedMessageAsync(long id)
+    {
+        using var scope = _factory.CreateScope();
+        var repository = scope.ServiceProvider.GetRequiredService<ISqlSugarRepository<CapPublished>>();
+
+        var ret = await repository.DeleteAsync(p => p.Id == id).ConfigureAwait(false);
+        return ret ? 1 : 0;
+    }
+
+    public async Task<int> DeleteReceivedMessageAsync(long id)
+    {
+        using var scope = _factory.CreateScope();
+        var repository = scope.ServiceProvider.GetRequiredService<ISqlSugarRepository<CapReceived>>();
+
+        var ret = await repository.DeleteAsync(p => p.Id == id).ConfigureAwait(false);
+        return ret ? 1 : 0;
+    }
+
     public async Task<IEnumerable<MediumMessage>> GetPublishedMessagesOfNeedRetry(TimeSpan lookbackSeconds)
     {
         using var scope = _factory.CreateScope();
