@@ -363,7 +363,10 @@ public class SqlSugarDataStorage : IDataStorage
 
         var repository = scope.ServiceProvider.GetRequiredService<ISqlSugarRepository<CapPublished>>();
 
-        var ret = await repository.DeleteAsync(p =>
+        var ret = table == "cap_received"
+            ? await scope.ServiceProvider.GetRequiredService<ISqlSugarRepository<CapReceived>>().DeleteAsync(p =>
+                p.ExpiresAt < timeout && statusNames.Contains(p.StatusName)).ConfigureAwait(false)
+            : await repository.DeleteAsync(p =>
             p.ExpiresAt < timeout && statusNames.Contains(p.StatusName)).ConfigureAwait(false);
         return ret ? 1 : 0;
     }
@@ -393,7 +396,7 @@ public class SqlSugarDataStorage : IDataStorage
 
         return (await repository.AsQueryable()
                 .Where(x => (x.Retries < _capOptions.Value.FailedRetryCount &&
-                             x.Added >= DateTime.Now.Subtract(TimeSpan.FromSeconds(40)) &&
+                             x.Added < DateTime.Now.Subtract(lookbackSeconds) &&
                              (x.StatusName == "Failed" || x.StatusName == "Scheduled")))
                 .Select(x => new
                 {
@@ -418,7 +421,7 @@ public class SqlSugarDataStorage : IDataStorage
 
         return (await repository.AsQueryable()
                 .Where(x => (x.Retries < _capOptions.Value.FailedRetryCount &&
-                             x.Added >= DateTime.Now.Subtract(TimeSpan.FromSeconds(40)) &&
+                             x.Added < DateTime.Now.Subtract(lookbackSeconds) &&
                              (x.StatusName == "Failed" || x.StatusName == "Scheduled")))
                 .Select(x => new
                 {

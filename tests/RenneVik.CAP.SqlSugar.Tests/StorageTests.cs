@@ -62,6 +62,21 @@ public class StorageTests
         return message;
     }
 
+    private static async Task<MediumMessage> ReceiveAsync(IDataStorage storage, IServiceProvider provider, StatusName state,
+        TimeSpan expiresIn)
+    {
+        var message = await storage.StoreReceivedMessageAsync(Name, "group1", NewMessage(provider, expiresIn.ToString()));
+        message.ExpiresAt = DateTime.Now + expiresIn;
+        await storage.ChangeReceiveStateAsync(message, state);
+        return message;
+    }
+
+    private static Task AgeAsync<T>(IServiceProvider provider, MediumMessage message) where T : BaseMessage =>
+        provider.GetRequiredService<ISqlSugarClient>().Updateable<T>()
+            .SetColumns(x => x.Added == DateTime.Now.AddMinutes(-5))
+            .Where(x => x.Id == message.DbId.ToLong())
+            .ExecuteCommandAsync();
+
     [Fact]
     public void UseSqlSugar_NullConfigure_Throws()
     {
@@ -240,5 +255,38 @@ public class StorageTests
         Assert.Equal(1, await storage.DeleteReceivedMessageAsync(received.DbId.ToLong()));
         Assert.Empty(await RowsAsync<CapPublished>(provider));
         Assert.Empty(await RowsAsync<CapReceived>(provider));
+    }
+
+    [Fact]
+    public async Task MessagesOfNeedRetry_AreFailedRowsAddedBeforeTheWindow()
+    {
+        var provider = await StartAsync();
+        var storage = provider.GetRequiredService<IDataStorage>();
+        var oldPublished = await StoreAsync(storage, provider, StatusName.Failed, TimeSpan.Zero);
+        await StoreAsync(storage, provider, StatusName.Failed, TimeSpan.Zero);
+        var oldReceived = await ReceiveAsync(storage, provider, StatusName.Failed, TimeSpan.Zero);
+        await ReceiveAsync(storage, provider, StatusName.Failed, TimeSpan.Zero);
+        await AgeAsync<CapPublished>(provider, oldPublished);
+        await AgeAsync<CapReceived>(provider, oldReceived);
+
+        var window = TimeSpan.FromSeconds(30);
+        Assert.Equal([oldPublished.DbId], (await storage.GetPublishedMessagesOfNeedRetry(window)).Select(x => x.DbId));
+        Assert.Equal([oldReceived.DbId], (await storage.GetReceivedMessagesOfNeedRetry(window)).Select(x => x.DbId));
+    }
+
+    [Fact]
+    public async Task DeleteExpires_DeletesExpiredRowsOfTheNamedTableOnly()
+    {
+        var provider = await StartAsync();
+        var storage = provider.GetRequiredService<IDataStorage>();
+        await StoreAsync(storage, provider, StatusName.Succeeded, TimeSpan.FromHours(-1));
+        await ReceiveAsync(storage, provider, StatusName.Succeeded, TimeSpan.FromHours(-1));
+        var fresh = await ReceiveAsync(storage, provider, StatusName.Succeeded, TimeSpan.FromHours(1));
+
+        var table = provider.GetRequiredService<IStorageInitializer>().GetReceivedTableName();
+        await storage.DeleteExpiresAsync(table, DateTime.Now);
+
+        Assert.Equal([fresh.DbId], (await RowsAsync<CapReceived>(provider)).Select(x => x.Id.ToString()));
+        Assert.Single(await RowsAsync<CapPublished>(provider));
     }
 }
