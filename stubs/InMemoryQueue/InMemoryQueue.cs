@@ -17,8 +17,9 @@ internal sealed class InMemoryQueue
     {
         lock (_groups)
         {
-            Group(group).Topics.UnionWith(topics);
-            foreach (var message in _unrouted.ToList().Where(x => Group(group).Topics.Contains(x.GetName())))
+            var subscribed = Group(group).Topics;
+            subscribed.UnionWith(topics);
+            foreach (var message in _unrouted.Where(x => subscribed.Contains(x.GetName())).ToList())
             {
                 _unrouted.Remove(message);
                 Send(message);
