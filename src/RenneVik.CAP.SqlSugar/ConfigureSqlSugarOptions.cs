@@ -19,8 +19,7 @@ namespace DotNetCore.CAP
         {
             if (options.DbContextType != null)
             {
-                var dbContextType = options.DbContextType;
-                if (Helper.IsUsingType<ICapPublisher>(ref dbContextType))
+                if (Helper.IsUsingType<ICapPublisher>(options.DbContextType))
                 {
                     throw new InvalidOperationException(
                         "We detected that you are using ICapPublisher in DbContext, please change the configuration to use the storage extension directly to avoid circular references! eg:  x.UseSqlSugar()");
