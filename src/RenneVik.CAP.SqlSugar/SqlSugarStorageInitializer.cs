@@ -44,7 +44,7 @@ public class SqlSugarStorageInitializer : IStorageInitializer
     /// <returns></returns>
     public Task InitializeAsync(CancellationToken cancellationToken)
     {
-        SqlSugarContext.DbConnectionOptions.ConnectionConfigs.ForEach(x => InitDatabase(SqlSugarContext.Tenant as SqlSugarScope, x));
+        SqlSugarContext.DbConnectionOptions.ConnectionConfigs.ForEach(x => InitDatabase(SqlSugarContext.Tenant, x));
         return Task.CompletedTask;
     }
 

@@ -90,7 +90,7 @@ public sealed class SqlSugarUnitOfWork : IUnitOfWork
     {
         if (_capTransaction != null)
         {
-            ((IDisposable)_capTransaction).Dispose();
+            _capTransaction.Dispose();
         }
         else
         {

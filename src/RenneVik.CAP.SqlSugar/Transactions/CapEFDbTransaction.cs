@@ -1,6 +1,5 @@
 using DotNetCore.CAP;
 using Microsoft.EntityFrameworkCore.Infrastructure;
-using Microsoft.EntityFrameworkCore.Storage;
 
 namespace Microsoft.EntityFrameworkCore.Storage;
 
@@ -11,8 +10,7 @@ internal class CapEFDbTransaction : IDbContextTransaction
     public CapEFDbTransaction(ICapTransaction transaction)
     {
         _transaction = transaction;
-        var dbTransaction = (IDbContextTransaction)_transaction.DbTransaction!;
-        TransactionId = dbTransaction.TransactionId;
+        TransactionId = ((IDbContextTransaction)_transaction.DbTransaction!).TransactionId;
     }
 
     public void Dispose()
