@@ -37,7 +37,7 @@ public class SqlSugarDataStorage : IDataStorage
         using var scope = _factory.CreateScope();
         var repository = scope.ServiceProvider.GetRequiredService<ISqlSugarRepository<CapLock>>();
 
-        var ret = await repository.UpdateAsync(x => new CapLock
+        return await repository.UpdateAsync(x => new CapLock
                 {
                     Key = x.Key,
                     Instance = instance,
@@ -45,8 +45,6 @@ public class SqlSugarDataStorage : IDataStorage
                 },
                 x => x.Key == key && x.LastLockTime < DateTime.Now.Subtract(ttl), cancellationToken)
             .ConfigureAwait(false);
-        
-        return ret;
     }
 
     public async Task ReleaseLockAsync(string key, string instance, CancellationToken cancellationToken = default){
@@ -61,8 +59,6 @@ public class SqlSugarDataStorage : IDataStorage
                 },
                 x => x.Key == key && x.Instance == instance, cancellationToken)
             .ConfigureAwait(false);
-
-        return;
     }
 
     public async Task RenewLockAsync(string key, TimeSpan ttl, string instance, CancellationToken cancellationToken = default){
@@ -77,8 +73,6 @@ public class SqlSugarDataStorage : IDataStorage
                 },
                 x => x.Key == key && x.Instance == instance, cancellationToken)
             .ConfigureAwait(false);
-
-        return;
     }
 
     public async Task ChangePublishStateToDelayedAsync(string[] ids) {
@@ -444,13 +438,13 @@ public class SqlSugarDataStorage : IDataStorage
     {
         using var scope = _factory.CreateScope();
 
-        using var client = new SqlTransaction(scope.ServiceProvider);
+        using var transaction = new SqlTransaction(scope.ServiceProvider);
 
-        await client.BeginTransactionAsync(cancellationToken);
+        await transaction.BeginTransactionAsync(cancellationToken);
 
         var repository = scope.ServiceProvider.GetRequiredService<ISqlSugarRepository<CapPublished>>();
 
-        var d1 = await repository.AsQueryable().Where(x =>
+        var delayedMessages = await repository.AsQueryable().Where(x =>
                 (x.StatusName == "Delayed" && x.ExpiresAt < DateTime.Now.AddMinutes(2)))
             .Select(x => new
             {
@@ -461,7 +455,7 @@ public class SqlSugarDataStorage : IDataStorage
                 x.ExpiresAt
             }).ToListAsync(cancellationToken).ConfigureAwait(false);
 
-        var d2 = await repository.AsQueryable().Where(x =>
+        var queuedMessages = await repository.AsQueryable().Where(x =>
                 (x.StatusName == "Queued" && x.ExpiresAt < DateTime.Now.AddMinutes(-1)))
             .Select(x => new
             {
@@ -473,14 +467,14 @@ public class SqlSugarDataStorage : IDataStorage
             }).ToListAsync(cancellationToken).ConfigureAwait(false);
 
         var result =
-            d1.HasVal() && d2.HasVal()
-                ? d1.Union(d2).DistinctBy(x => x.Id).ToList()
-                : (d1.HasVal() ? d1 : d2);
+            delayedMessages.HasVal() && queuedMessages.HasVal()
+                ? delayedMessages.Union(queuedMessages).DistinctBy(x => x.Id).ToList()
+                : (delayedMessages.HasVal() ? delayedMessages : queuedMessages);
 
         var messages = new List<MediumMessage>();
         if (result.HasVal())
         {
-            foreach (var item in result!)
+            foreach (var item in result)
             {
                 messages.Add(new MediumMessage
                 {
@@ -493,9 +487,9 @@ public class SqlSugarDataStorage : IDataStorage
             }
         }
 
-        await scheduleTask(client, messages);
+        await scheduleTask(transaction, messages);
 
-        await client.CommitAsync(cancellationToken);
+        await transaction.CommitAsync(cancellationToken);
     }
 
     public IMonitoringApi GetMonitoringApi()
