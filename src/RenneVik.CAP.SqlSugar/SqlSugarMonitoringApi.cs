@@ -25,27 +25,25 @@ public class SqlSugarMonitoringApi : IMonitoringApi
     {
         var statistics = new StatisticsDto();
         using var scope = _factory.CreateScope();
-        {
-            var repositoryPublished = scope.ServiceProvider.GetRequiredService<ISqlSugarRepository<CapPublished>>();
-            var repositoryReceived = scope.ServiceProvider.GetRequiredService<ISqlSugarRepository<CapReceived>>();
+        var repositoryPublished = scope.ServiceProvider.GetRequiredService<ISqlSugarRepository<CapPublished>>();
+        var repositoryReceived = scope.ServiceProvider.GetRequiredService<ISqlSugarRepository<CapReceived>>();
 
-            statistics.PublishedSucceeded = await repositoryPublished.CountAsync(x => x.StatusName == nameof(MessageStatus.Succeeded))
-                    .ConfigureAwait(false);
+        statistics.PublishedSucceeded = await repositoryPublished.CountAsync(x => x.StatusName == nameof(MessageStatus.Succeeded))
+            .ConfigureAwait(false);
 
-            statistics.ReceivedSucceeded = await repositoryReceived.CountAsync(x => x.StatusName == nameof(MessageStatus.Succeeded))
-                .ConfigureAwait(false);
+        statistics.ReceivedSucceeded = await repositoryReceived.CountAsync(x => x.StatusName == nameof(MessageStatus.Succeeded))
+            .ConfigureAwait(false);
 
-            statistics.PublishedFailed = await repositoryPublished.CountAsync(x => x.StatusName == nameof(MessageStatus.Failed))
-                .ConfigureAwait(false);
+        statistics.PublishedFailed = await repositoryPublished.CountAsync(x => x.StatusName == nameof(MessageStatus.Failed))
+            .ConfigureAwait(false);
 
-            statistics.ReceivedFailed = await repositoryReceived.CountAsync(x => x.StatusName == nameof(MessageStatus.Failed))
-                .ConfigureAwait(false);
+        statistics.ReceivedFailed = await repositoryReceived.CountAsync(x => x.StatusName == nameof(MessageStatus.Failed))
+            .ConfigureAwait(false);
 
-            statistics.PublishedDelayed = await repositoryPublished.CountAsync(x => x.StatusName == nameof(MessageStatus.Delayed))
-                .ConfigureAwait(false);
+        statistics.PublishedDelayed = await repositoryPublished.CountAsync(x => x.StatusName == nameof(MessageStatus.Delayed))
+            .ConfigureAwait(false);
 
-            return statistics;
-        }
+        return statistics;
     }
 
     public async Task<PagedQueryResult<MessageDto>> GetMessagesAsync(MessageQueryDto queryDto)
