@@ -58,9 +58,9 @@ public class SqlSugarStorageInitializer : IStorageInitializer
         SqlSugarScopeProvider dbProvider = db.GetConnectionScope(config.ConfigId);
 
         // 创建数据表
-        IList<Type>? dbTables = [
-        typeof(CapPublished),
-        typeof(CapReceived)
+        IList<Type> dbTables = [
+            typeof(CapPublished),
+            typeof(CapReceived)
         ];
 
         if (_capOptions.Value.UseStorageLock)
@@ -72,16 +72,16 @@ public class SqlSugarStorageInitializer : IStorageInitializer
 
         if (_capOptions.Value.UseStorageLock)
         {
-            List<CapLock>? locks =
+            List<CapLock> locks =
             [
                 new()
-        {
-            Key = "publish_retry_v1", Instance = "", LastLockTime = SqlDateTime.MinValue.Value
-        },
-        new()
-        {
-            Key = "received_retry_v1", Instance = "", LastLockTime = SqlDateTime.MinValue.Value
-        }
+                {
+                    Key = "publish_retry_v1", Instance = "", LastLockTime = SqlDateTime.MinValue.Value
+                },
+                new()
+                {
+                    Key = "received_retry_v1", Instance = "", LastLockTime = SqlDateTime.MinValue.Value
+                }
             ];
 
             dbProvider.StorageableByObject(locks).ToStorage().AsInsertable.ExecuteCommand();
