@@ -167,7 +167,7 @@ public class SqlSugarMonitoringApi : IMonitoringApi
         using var scope = _factory.CreateScope();
         if (messageType == MessageType.Publish)
         {
-            var queuedMessage = await scope.ServiceProvider.GetRequiredService<ISqlSugarRepository<CapPublished>>().AsQueryable()
+            var storedMessage = await scope.ServiceProvider.GetRequiredService<ISqlSugarRepository<CapPublished>>().AsQueryable()
                 .Where(x => x.Id == id)
                 .Select(x => new
                 {
@@ -180,21 +180,21 @@ public class SqlSugarMonitoringApi : IMonitoringApi
                 .FirstAsync()
                 .ConfigureAwait(false);
 
-            return queuedMessage.HasVal()
+            return storedMessage.HasVal()
                 ? new MediumMessage
                 {
-                    DbId = queuedMessage.DbId.ToString(),
-                    Origin = _serializer.Deserialize(queuedMessage.Content!),
-                    Content = queuedMessage.Content!,
-                    Added = queuedMessage.Added,
-                    ExpiresAt = queuedMessage.ExpiresAt,
-                    Retries = queuedMessage.Retries
+                    DbId = storedMessage.DbId.ToString(),
+                    Origin = _serializer.Deserialize(storedMessage.Content!),
+                    Content = storedMessage.Content!,
+                    Added = storedMessage.Added,
+                    ExpiresAt = storedMessage.ExpiresAt,
+                    Retries = storedMessage.Retries
                 }
                 : null;
         }
         else
         {
-            var queuedMessage = await scope.ServiceProvider.GetRequiredService<ISqlSugarRepository<CapReceived>>().AsQueryable()
+            var storedMessage = await scope.ServiceProvider.GetRequiredService<ISqlSugarRepository<CapReceived>>().AsQueryable()
                 .Where(x => x.Id == id)
                 .Select(x => new
                 {
@@ -207,15 +207,15 @@ public class SqlSugarMonitoringApi : IMonitoringApi
                 .FirstAsync()
                 .ConfigureAwait(false);
 
-            return queuedMessage.HasVal()
+            return storedMessage.HasVal()
                 ? new MediumMessage
                 {
-                    DbId = queuedMessage.DbId.ToString(),
-                    Origin = _serializer.Deserialize(queuedMessage.Content!),
-                    Content = queuedMessage.Content!,
-                    Added = queuedMessage.Added,
-                    ExpiresAt = queuedMessage.ExpiresAt,
-                    Retries = queuedMessage.Retries
+                    DbId = storedMessage.DbId.ToString(),
+                    Origin = _serializer.Deserialize(storedMessage.Content!),
+                    Content = storedMessage.Content!,
+                    Added = storedMessage.Added,
+                    ExpiresAt = storedMessage.ExpiresAt,
+                    Retries = storedMessage.Retries
                 }
                 : null;
         }
